@@ -1,0 +1,91 @@
+using System;
+
+namespace MOL
+{
+    namespace WM
+    {
+        public partial class WM_Group_API : IDisposable
+        {
+            unsafe
+            USB.USB_Group* ug;
+
+            /// <summary>
+            /// Both the disposing and finalizer paths close the group and then free it; they differ
+            /// only in the try/finally wrapper.
+            /// </summary>
+            void Dispose_Z(Boolean d)
+            {
+                if (d)
+                {
+                    Dispose_Y();
+                }
+                else
+                {
+                    try
+                    {
+                    }
+                    finally
+                    {
+                        Dispose_X();
+                    }
+                }
+            }
+
+            unsafe
+            void Dispose_Y()
+            {
+                // Close comes before delete so the handle is released while the group object still
+                // exists.
+                unsafe_call_close(ug);
+                dll_delete(ug);
+            }
+
+            unsafe
+            void Dispose_X()
+            {
+                unsafe_call_close(ug);
+                dll_delete(ug);
+            }
+
+            /// <summary>
+            /// Reads module_count narrowed to 16 bits.
+            /// </summary>
+            unsafe
+            public UInt16 number
+            {
+                get
+                {
+                    UInt16 r;
+                    r = (UInt16)ug->module_count;
+                    return r;
+                }
+            }
+
+            /// <summary>
+            /// Index i is not checked against number; callers should keep it below number.
+            /// </summary>
+            unsafe
+            public UInt16 get_sn(UInt16 i)
+            {
+                UInt16 r;
+                r = (UInt16)ug->module_sn[i];
+                return r;
+            }
+            #region CLR
+
+            virtual protected void Dispose(bool disposing)
+            {
+                Dispose_Z(disposing);
+            }
+
+            public void Dispose()
+            {
+                Dispose(true);
+                // Dispose already ran the cleanup, so the finalizer is suppressed to keep ug from
+                // being closed and freed a second time.
+                System.GC.SuppressFinalize(this);
+            }
+            #endregion
+        }
+    }
+}
