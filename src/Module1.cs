@@ -6,141 +6,179 @@ using System.Security;
 internal unsafe partial class Module1
 {
     // Native functions used by the module code
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc", EntryPoint = "free"), SuppressUnmanagedCodeSecurity]
     public static extern void delete(void* pointer);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc", EntryPoint = "free"), SuppressUnmanagedCodeSecurity]
     public static extern void DeleteArray(void* pointer);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern int fclose(_iobuf* stream);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern _iobuf* fopen(sbyte* fileName, sbyte* mode);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern int bit(uint value, uint index);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
+    public static extern int fprintf(_iobuf* stream, sbyte* format, uint value);
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
+    public static extern int fprintf(_iobuf* stream, sbyte* format, int value);
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
+    public static extern int fprintf(_iobuf* stream, sbyte* format, sbyte* value);
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
+    public static extern int fprintf(_iobuf* stream, sbyte* format, double value);
+    public static int bit(uint value, uint index) { return (int)(value >> (int)index & 1u); }
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern int fflush(_iobuf* stream);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern int strncmp(sbyte* first, sbyte* second, uint count);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void strasgn(sbyte** target, sbyte* source);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void string_delete(sbyte** target);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static void strasgn(sbyte** target, sbyte* source)
+    {
+        // Assigns a fresh copy and does not free the old one; callers call string_delete first.
+        *target = (sbyte*)@new(strlen(source) + 1u);
+        strcpy(*target, source);
+    }
+    public static void string_delete(sbyte** target)
+    {
+        delete(*target);
+        *target = null;
+    }
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern JSYS* JsysConstruct(JSYS* system);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void JsysDestroy(JSYS* system);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* strcpy(sbyte* target, sbyte* source);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern uint strlen(sbyte* text);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc", EntryPoint = "malloc"), SuppressUnmanagedCodeSecurity]
     public static extern void* @new(uint size);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern FW_Info* FwInfoConstruct(FW_Info* info);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FwInfoSetText(FW_Info* info, sbyte* text);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FwInfoAppendText(FW_Info* info, sbyte* text);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern void exit(int code);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* strcat(sbyte* target, sbyte* source);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt"), SuppressUnmanagedCodeSecurity]
     public static extern int wcstombs_s(uint* converted, sbyte* target, uint targetSize, char* source, uint count);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern PARA_SETUP* ParaSetupConstruct(PARA_SETUP* setup, sbyte* fileName);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern int ParaSetupGetValue(PARA_SETUP* setup, sbyte* key, sbyte* value);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void ParaSetupDestroy(PARA_SETUP* setup);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static PARA_SETUP* ParaSetupConstruct(PARA_SETUP* setup, sbyte* fileName)
+    {
+        strasgn((sbyte**)setup, fileName);
+        return setup;
+    }
+    public static int ParaSetupGetValue(PARA_SETUP* setup, sbyte* key, sbyte* value)
+    {
+        // The file holds lines key=value, spaces trimmed; lines starting with ';' or '[' are
+        // skipped. The first match is copied into value, NUL-terminated.
+        string name = new string(key);
+        foreach (string line in System.IO.File.ReadAllLines(new string(*(sbyte**)setup))) {
+            string text = line.Trim();
+            int equals = text.IndexOf('=');
+            if (text.StartsWith(';') || text.StartsWith('[') || equals < 0 || text.Substring(0, equals).Trim() != name) {
+                continue;
+            }
+            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text.Substring(equals + 1).Trim());
+            Marshal.Copy(bytes, 0, (nint)value, bytes.Length);
+            value[bytes.Length] = 0;
+            return 1;
+        }
+        return 0;
+    }
+    public static void ParaSetupDestroy(PARA_SETUP* setup) { string_delete((sbyte**)setup); }
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern FW_Installer* FwInstallerConstruct(FW_Installer* installer);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FwInstallerDestroy(FW_Installer* installer);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FwInstallerSetOptions(FW_Installer* installer, uint first, uint second);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FwInstallerSetSource(FW_Installer* installer, sbyte* name);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FwInstallerSetTarget(FW_Installer* installer, sbyte* name);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool FwInstallerStart(FW_Installer* installer);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc", EntryPoint = "malloc"), SuppressUnmanagedCodeSecurity]
     public static extern void* AllocateBuffer(uint size);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("CyAPI"), SuppressUnmanagedCodeSecurity]
     public static extern int DeviceIoControl(void* device, uint controlCode, void* input, uint inputSize, void* output, uint outputSize, uint* returned, _OVERLAPPED* overlapped);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern void* memset(void* target, int value, uint count);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("CyAPI"), SuppressUnmanagedCodeSecurity]
     public static extern CCyUSBDevice* UsbDeviceConstruct(CCyUSBDevice* device, void* window, _GUID guid, int open);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("CyAPI"), SuppressUnmanagedCodeSecurity]
     public static extern void UsbDeviceDestroy(CCyUSBDevice* device);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("CyAPI"), SuppressUnmanagedCodeSecurity]
     public static extern byte UsbDeviceCount(CCyUSBDevice* device);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("CyAPI"), SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool UsbDeviceOpen(CCyUSBDevice* device, byte index);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("CyAPI"), SuppressUnmanagedCodeSecurity]
     public static extern void UsbDeviceClose(CCyUSBDevice* device);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern double TpGetValue(TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern int strcmp(sbyte* first, sbyte* second);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpDestroy(TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern sbyte TpGetState(TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpSetParameters(TP* tp, sbyte* first, sbyte* second);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpStart(TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpStop(TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern TP* TpConstruct(TP* tp, sbyte* name, uint first, uint second, int third, sbyte fourth, sbyte fifth, sbyte sixth);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc"), SuppressUnmanagedCodeSecurity]
     public static extern int atoi(sbyte* text);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpLoad(TP* tp, sbyte* name);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-    public static extern void set_bit(uint* value, uint index, uint state);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    public static void set_bit(uint* value, uint index, uint state)
+    {
+        if (state != 0u) {
+            *value |= 1u << (int)index;
+        } else {
+            *value &= ~(1u << (int)index);
+        }
+    }
+    [DllImport("libm"), SuppressUnmanagedCodeSecurity]
     public static extern double sin(double value);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libm"), SuppressUnmanagedCodeSecurity]
     public static extern double fabs(double value);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpWriteTo(sbyte* name, TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void TpInitialize(TP* tp);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libm"), SuppressUnmanagedCodeSecurity]
     public static extern double pow(double value, double exponent);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libm"), SuppressUnmanagedCodeSecurity]
     public static extern double cos(double value);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern JEFF_pns* JeffPnsConstruct(JEFF_pns* pns);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void JeffPnsDestroy(JEFF_pns* pns);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void JeffPnsInitialize(JEFF_pns* pns, int branchType, double time, double jeffStep, double asicStep, double arcLength, double arcPhase, int tubType, int option);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern double JeffPnsEvaluate(JEFF_pns* pns, double time);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc", EntryPoint = "chdir"), SuppressUnmanagedCodeSecurity]
     public static extern int _chdir(sbyte* path);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt"), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* _getdcwd(int drive, sbyte* buffer, int length);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern FU* FileUploaderConstruct(FU* uploader);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FileUploaderDestroy(FU* uploader);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FileUploaderReadWrite(FU* uploader, sbyte* fileName);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FileUploaderSetFile(FU* uploader, sbyte* fileName);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("native_support"), SuppressUnmanagedCodeSecurity]
     public static extern void FileUploaderUpload(FU* uploader);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("libc", EntryPoint = "unlink"), SuppressUnmanagedCodeSecurity]
     public static extern int _unlink(sbyte* fileName);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32"), SuppressUnmanagedCodeSecurity]
     public static extern void Sleep(uint milliseconds);
 
     // ASIC registers
@@ -228,6 +266,12 @@ internal unsafe partial class Module1
         AsicWriteRegister(asic, 8u, value);
     }
 
+    internal static void AsicWriteRegister(MOL.FW_ASIC* asic, uint index, uint value)
+    {
+        // The ASIC reaches its device through the USBX at offset 24.
+        UsbxWrite(*(USB.USBX**)((nint)asic + 24), index, value);
+    }
+
     // Log shortcuts
     internal static void LogWrite(MY_LOG* log, [MarshalAs(UnmanagedType.U1)] bool value, sbyte* format) { LogPrint(log, value, format); }
     internal static void LogWrite(MY_LOG* log, int value, sbyte* format) { LogPrint(log, value, format); }
@@ -270,6 +314,11 @@ internal unsafe partial class Module1
     internal static void ClockSetOutput(Clock_Module* clock, double frequency) { ClockSetValue(clock, 0u, frequency * 1000d); }
     internal static void ClockSetPllCount(Clock_Module* clock, uint count) { *(int*)((nint)clock + 396) = (int)count; }
     internal static void ClockAttach(Clock_Module* clock, USB.USB_IDC* device) { UsbIdcCopy((USB.USB_IDC*)clock, device); }
+    /// <summary>
+    /// The four values sit after the PLL count, from offset 400: 0 output, 1 lower, 2 upper and 3
+    /// reference.
+    /// </summary>
+    internal static void ClockSetValue(Clock_Module* clock, uint index, double value) { *(double*)((nint)clock + 400 + index * 8) = value; }
 
     internal static Common_ENV* CommonEnvConstruct(Common_ENV* env)
     {
@@ -299,6 +348,12 @@ internal unsafe partial class Module1
     // DSM modules
     internal static void Dsm301Start(MOL.DSM.DSM301* dsm, uint value, uint unused) { Dsm301Start(dsm, value); }
     internal static void Dsm301Stop(MOL.DSM.DSM301* dsm) { Dsm301Stop(dsm, 0u); }
+    /// <summary>
+    /// Start, stop and the DDS write the module control word 0x10 through the USBX at offset 0.
+    /// </summary>
+    internal static void Dsm301Start(MOL.DSM.DSM301* dsm, uint value) { UsbxWrite(*(USB.USBX**)dsm, 16u, value); }
+    internal static void Dsm301Stop(MOL.DSM.DSM301* dsm, uint value) { UsbxWrite(*(USB.USBX**)dsm, 16u, value); }
+    internal static void Dsm301Destroy(MOL.DSM.DSM301* dsm) { }
 
     internal static uint Dsm301CheckLength(MOL.DSM.DSM301* dsm, uint length)
     {
@@ -322,6 +377,7 @@ internal unsafe partial class Module1
 
     internal static void Dsm2ClrReset(MOL.DSM2.DSM2_CLR* clr) { DdsWrite((MOL.DDS*)clr, 0u); }
     internal static void DsmParserDestroy(MOL.DSM.DSM_Parser* parser) { Dsm301Destroy((MOL.DSM.DSM301*)parser); }
+    internal static void DdsWrite(MOL.DDS* dds, uint value) { UsbxWrite(*(USB.USBX**)dds, 16u, value); }
 
     internal static void WfManagerFlush(MOL.WF_Manager* manager)
     {
@@ -404,6 +460,21 @@ internal unsafe partial class Module1
         return device;
     }
 
+    // Control codes of the driver's calls; the stand-in for the USB stack uses the same.
+    internal const uint IOCTL_USB_READ = 0x220010u;
+    internal const uint IOCTL_USB_WRITE = 0x220014u;
+    internal const uint IOCTL_USB_CONTROL = 0x220018u;
+
+    internal static CCyUSBDevice* UsbDeviceCreate()
+    {
+        // Devices are looked up through the CyUSB driver's interface GUID.
+        _GUID guid;
+        *(Guid*)&guid = new Guid("AE18AA60-7F6A-11D4-97DD-00010229B959");
+        return UsbDeviceConstruct((CCyUSBDevice*)@new((uint)sizeof(CCyUSBDevice)), null, guid, 1);
+    }
+
+    internal static void dll_delete(void* pointer) { delete(pointer); }
+
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool UsbIdcIsOpen(USB.USB_IDC* device)
     {
@@ -457,6 +528,27 @@ internal unsafe partial class Module1
         *(sbyte*)((nint)group + 868) = 0;
     }
 
+    internal static void unsafe_call_open(USB.USB_Group* group)
+    {
+        UsbGroupClear(group);
+        group->device = UsbDeviceCreate();
+        // An open USBX on the stack reads word 0, the serial number, of each device in turn.
+        USB.USBX* usbx = stackalloc USB.USBX[1];
+        *(int*)((nint)usbx + 4) = 1;
+        *(CCyUSBDevice**)((nint)usbx + 8) = group->device;
+        group->module_count = UsbDeviceCount(group->device);
+        for (byte i = 0; i < group->module_count; i++) {
+            UsbDeviceOpen(group->device, i);
+            UsbxRead(usbx, 0u, (uint*)(group->module_sn + i), 1);
+        }
+    }
+
+    internal static void unsafe_call_close(USB.USB_Group* group)
+    {
+        UsbDeviceDelete(group->device, 1u);
+        group->module_count = 0;
+    }
+
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool UsbxIsOpen(USB.USBX* device)
     {
@@ -467,6 +559,93 @@ internal unsafe partial class Module1
     /// The default write length is 1023 bytes, the same size as the SRAM port buffer.
     /// </summary>
     internal static void UsbxWrite(USB.USBX* device, byte* data) { UsbxWrite(device, data, 1023); }
+
+    /// <summary>
+    /// Writes a packet whose first word is the word address where the rest lands. A closed device
+    /// is skipped, here and in every read.
+    /// </summary>
+    internal static void UsbxWrite(USB.USBX* device, byte* data, int length)
+    {
+        if (UsbxIsOpen(device)) {
+            uint returned;
+            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), IOCTL_USB_WRITE, data, (uint)length, null, 0u, &returned, null);
+        }
+    }
+
+    internal static void UsbxWrite(USB.USBX* device, uint address, uint value)
+    {
+        uint* packet = stackalloc uint[] { address, value };
+        UsbxWrite(device, (byte*)packet, 8);
+    }
+
+    internal static void UsbxRead(USB.USBX* device, uint address, uint* data, int count)
+    {
+        if (UsbxIsOpen(device)) {
+            uint returned;
+            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), IOCTL_USB_READ, &address, 4u, data, (uint)count * 4u, &returned, null);
+        }
+    }
+
+    /// <summary>
+    /// The packet is the 1023-byte form that UsbxWrite sends: the word address it names in its
+    /// first word, then the 254 whole words that follow.
+    /// </summary>
+    internal static void UsbxReadPacket(USB.USBX* device, byte* data) { UsbxRead(device, *(uint*)data, (uint*)data + 1, 254); }
+
+    internal static void UsbIdcVendorRequest(USB.USB_IDC* device, byte request, uint value, uint index, uint* data)
+    {
+        if (UsbxIsOpen((USB.USBX*)device)) {
+            uint* packet = stackalloc uint[] { request, value, index, *data };
+            uint returned;
+            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), IOCTL_USB_CONTROL, packet, 16u, null, 0u, &returned, null);
+        }
+    }
+
+    internal static void UsbxOpen(USB.USBX* device, uint serial)
+    {
+        CCyUSBDevice* usb = UsbDeviceCreate();
+        *(CCyUSBDevice**)((nint)device + 8) = usb;
+        *(int*)((nint)device + 4) = 1;
+        // Keeps the first device whose word 0, its serial number, matches; with none it closes.
+        for (byte i = 0; i < UsbDeviceCount(usb); i++) {
+            uint number = 0u;
+            if (UsbDeviceOpen(usb, i)) {
+                UsbxRead(device, 0u, &number, 1);
+                if (number == serial) {
+                    return;
+                }
+            }
+        }
+        UsbxClose(device);
+    }
+
+    internal static void UsbxClose(USB.USBX* device)
+    {
+        CCyUSBDevice* usb = *(CCyUSBDevice**)((nint)device + 8);
+        if (usb != null) {
+            UsbDeviceDelete(usb, 1u);
+        }
+        *(CCyUSBDevice**)((nint)device + 8) = null;
+        *(int*)((nint)device + 4) = 0;
+    }
+
+    internal static USB.USB_IDC* UsbIdcConstruct(USB.USB_IDC* device)
+    {
+        memset(device, 0, (uint)sizeof(USB.USB_IDC));
+        return device;
+    }
+
+    internal static void UsbIdcCopy(USB.USB_IDC* target, USB.USB_IDC* source) { *target = *source; }
+    internal static void UsbIdcPrepare(USB.USB_IDC* device) { }
+    internal static void UsbIdcDownloadFast(USB.USB_IDC* device, uint address, uint value) { UsbIdcVendorRequest(device, address, 0u, &value); }
+
+    internal static void UsbIdcDownloadSlow(USB.USB_IDC* device, uint address, int first, int second)
+    {
+        uint value = (uint)first;
+        UsbIdcVendorRequest(device, address, 0u, &value);
+        value = (uint)second;
+        UsbIdcVendorRequest(device, address, 1u, &value);
+    }
 
     // Message center
     internal static void MessageCenterDestroy(MOL.Message_Center* center)
@@ -527,6 +706,19 @@ internal unsafe partial class Module1
     }
 
     internal static void ModuleSetOption(MOL.Module* module, uint option) { }
+
+    /// <summary>
+    /// The module reaches its device through the USBX at offset 0: the enable goes to the control
+    /// word 0x10 and the status is read from word 0x11.
+    /// </summary>
+    internal static void ModuleSetEnable(MOL.Module* module, [MarshalAs(UnmanagedType.U1)] bool enable) { UsbxWrite(*(USB.USBX**)module, 16u, enable ? 1u : 0u); }
+
+    internal static uint ModuleGetStatus(MOL.Module* module)
+    {
+        uint status = 0u;
+        UsbxRead(*(USB.USBX**)module, 17u, &status, 1);
+        return status;
+    }
 
     // Module common information
     internal static void CommonSetDescription(MOL.Module_Common* common, sbyte* text)
@@ -628,6 +820,15 @@ internal unsafe partial class Module1
         CommonApplySamplingRate(common, (byte)((uint)(*(double*)((nint)common + 104) / 1e+08) & 255u));
     }
 
+    internal static void CommonApplySampling(MOL.Module_Common* common, double rate, int mode)
+    {
+        // Through the USBX at offset 0: the mode goes to word 0x12, the rate code to word 0x11.
+        UsbxWrite(*(USB.USBX**)common, 18u, (uint)mode);
+        CommonApplySamplingRate(common, (byte)((uint)(rate / 1e+08) & 255u));
+    }
+
+    internal static void CommonApplySamplingRate(MOL.Module_Common* common, byte code) { UsbxWrite(*(USB.USBX**)common, 17u, code); }
+
     // FPGA registers
     internal static void FpgaSetCache(MOL.Module_FPGA* fpga, byte index, byte value) { *(byte*)((nint)fpga + 16 + index) = value; }
     /// <summary>
@@ -635,6 +836,22 @@ internal unsafe partial class Module1
     /// </summary>
     internal static byte FpgaGetCache(MOL.Module_FPGA* fpga, byte index) { return *(byte*)((nint)fpga + 16 + index); }
     internal static void FpgaUpdate(MOL.Module_FPGA* fpga) { }
+    internal static byte FpgaReadRegister(MOL.Module_FPGA* fpga, byte index) { return FpgaGetCache(fpga, index); }
+
+    internal static void FpgaWriteRegister(MOL.Module_FPGA* fpga, byte index, byte value)
+    {
+        // Register n is device word n, reached through the USBX at offset 0.
+        FpgaSetCache(fpga, index, value);
+        UsbxWrite(*(USB.USBX**)fpga, index, value);
+    }
+
+    internal static byte FpgaReadLive(MOL.Module_FPGA* fpga, byte index)
+    {
+        uint value = 0u;
+        UsbxRead(*(USB.USBX**)fpga, index, &value, 1);
+        FpgaSetCache(fpga, index, (byte)value);
+        return (byte)value;
+    }
 
     internal static void FpgaSetOutputEnable(MOL.Module_FPGA* fpga, [MarshalAs(UnmanagedType.U1)] bool enable)
     {
@@ -796,6 +1013,29 @@ internal unsafe partial class Module1
         LogOpen(log);
     }
 
+    internal static void LogSetFileName(MY_LOG* log, sbyte* fileName)
+    {
+        // The file name is kept at offset 24.
+        string_delete((sbyte**)((nint)log + 24));
+        strasgn((sbyte**)((nint)log + 24), fileName);
+    }
+
+    internal static void LogOpen(MY_LOG* log)
+    {
+        // The file is opened for appending.
+        fixed (byte* mode = "a\0"u8) {
+            *(_iobuf**)((nint)log + 16) = fopen(*(sbyte**)((nint)log + 24), (sbyte*)mode);
+        }
+    }
+
+    internal static void LogDestroy(MY_LOG* log)
+    {
+        if (log != null) {
+            LogClose(log);
+            string_delete((sbyte**)((nint)log + 24));
+        }
+    }
+
     internal static void LogClose(MY_LOG* log)
     {
         _iobuf* stream = *(_iobuf**)((nint)log + 16);
@@ -874,10 +1114,38 @@ internal unsafe partial class Module1
         fflush(*(_iobuf**)((nint)log + 16));
     }
 
+    internal static void LogPrint(MY_LOG* log, [MarshalAs(UnmanagedType.U1)] bool value, sbyte* format) { LogPrint(log, value ? 1 : 0, format); }
+
+    internal static void LogPrint(MY_LOG* log, sbyte* text)
+    {
+        fixed (byte* format = "%s\0"u8) {
+            LogPrint(log, text, (sbyte*)format);
+        }
+    }
+
     internal static void LogDump(MY_LOG* log, sbyte* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), (byte*)data, length); }
     internal static void LogDump(MY_LOG* log, byte* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), data, length); }
     internal static void LogDump(MY_LOG* log, _iobuf* stream, sbyte* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), (byte*)data, length); }
     internal static void LogDump(MY_LOG* log, uint* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), data, length); }
+
+    internal static void LogDump(MY_LOG* log, _iobuf* stream, byte* data, uint length)
+    {
+        // One hex value a line.
+        fixed (byte* format = "%02X\n\0"u8) {
+            for (uint i = 0u; i < length; i++) {
+                fprintf(stream, (sbyte*)format, (uint)data[i]);
+            }
+        }
+    }
+
+    internal static void LogDump(MY_LOG* log, _iobuf* stream, uint* data, uint length)
+    {
+        fixed (byte* format = "%08X\n\0"u8) {
+            for (uint i = 0u; i < length; i++) {
+                fprintf(stream, (sbyte*)format, data[i]);
+            }
+        }
+    }
 
     // SRAM port
     internal static void SramPortOpen(MOL.SRAM_PORT* port, uint ram_number)
@@ -1125,6 +1393,9 @@ internal unsafe partial class Module1
         return signature;
     }
 
+    internal static void _dll_delete_z2(MOL.SIGNATURE* v) { SignatureDelete(v, 1u); }
+    internal static void SignatureManagerDestroy(MOL.SIGNATURE_MANAGER* manager) { SignatureManagerReset(manager); }
+
     internal static void SignatureManagerSetEndFlag(MOL.SIGNATURE_MANAGER* manager, [MarshalAs(UnmanagedType.U1)] bool end)
     {
         *(bool*)((nint)manager + 20) = end;
@@ -1191,6 +1462,59 @@ internal unsafe partial class Module1
         Syn100SetLoad(syn, true);
         Syn100SetLoad(syn, false);
     }
+
+    internal static void Syn100SetLine(MOL.SYN.SYN_100* syn, uint line, [MarshalAs(UnmanagedType.U1)] bool on)
+    {
+        // The line word at the register base (offset 8) is written from the shadow at offset 12:
+        // bit 0 reset, bit 1 strobe, bit 2 load.
+        set_bit((uint*)((nint)syn + 12), line, on ? 1u : 0u);
+        UsbxWrite(*(USB.USBX**)syn, *(uint*)((nint)syn + 8), *(uint*)((nint)syn + 12));
+    }
+
+    internal static void Syn100SetReset(MOL.SYN.SYN_100* syn, [MarshalAs(UnmanagedType.U1)] bool on) { Syn100SetLine(syn, 0u, on); }
+    internal static void Syn100SetStrobe(MOL.SYN.SYN_100* syn, [MarshalAs(UnmanagedType.U1)] bool on) { Syn100SetLine(syn, 1u, on); }
+    internal static void Syn100SetLoad(MOL.SYN.SYN_100* syn, [MarshalAs(UnmanagedType.U1)] bool on) { Syn100SetLine(syn, 2u, on); }
+    /// <summary>
+    /// The clock, source, divider and phase are the words 1 to 4 above the register base.
+    /// </summary>
+    internal static void Syn100WriteClock(MOL.SYN.SYN_100* syn, uint value) { UsbxWrite(*(USB.USBX**)syn, *(uint*)((nint)syn + 8) + 1u, value); }
+    internal static void Syn100WriteSource(MOL.SYN.SYN_100* syn, uint value) { UsbxWrite(*(USB.USBX**)syn, *(uint*)((nint)syn + 8) + 2u, value); }
+    internal static void Syn100WriteDivider(MOL.SYN.SYN_100* syn, uint value) { UsbxWrite(*(USB.USBX**)syn, *(uint*)((nint)syn + 8) + 3u, value); }
+    internal static void Syn100WritePhase(MOL.SYN.SYN_100* syn, uint value) { UsbxWrite(*(USB.USBX**)syn, *(uint*)((nint)syn + 8) + 4u, value); }
+
+    internal static MOL.SYN.SYN_CLR* SynClrConstruct(MOL.SYN.SYN_CLR* clr)
+    {
+        // Channel A (offset 0) has its registers from word 0x20, channel B (offset 16) from word
+        // 0x28; both reach the device through A's USBX.
+        *(uint*)((nint)clr + 8) = 32u;
+        *(uint*)((nint)clr + 24) = 40u;
+        *(void**)((nint)clr + 16) = *(void**)clr;
+        return clr;
+    }
+
+    internal static void reset_clock(MOL.SYN.SYN_CLR* syn, [MarshalAs(UnmanagedType.U1)] bool on)
+    {
+        Syn100SetReset((MOL.SYN.SYN_100*)syn, on);
+        Syn100SetReset((MOL.SYN.SYN_100*)((nint)syn + 16), on);
+    }
+
+    internal static void SYN_reset_internal(MOL.SYN.SYN_CLR* syn, [MarshalAs(UnmanagedType.U1)] bool on)
+    {
+        // Bit 0 of the module control word 0x10, kept in the shadow at offset 32.
+        set_bit((uint*)((nint)syn + 32), 0u, on ? 1u : 0u);
+        UsbxWrite(*(USB.USBX**)syn, 16u, *(uint*)((nint)syn + 32));
+    }
+
+    internal static void SYN_init(MOL.SYN.SYN_CLR* syn, [MarshalAs(UnmanagedType.U1)] bool external)
+    {
+        Syn100SetSource((MOL.SYN.SYN_100*)syn, external ? 1u : 0u);
+        Syn100SetSource((MOL.SYN.SYN_100*)((nint)syn + 16), external ? 1u : 0u);
+    }
+
+    internal static void SYN_set_frequency_cha(MOL.SYN.SYN_CLR* syn, uint code) { Syn100SetClock((MOL.SYN.SYN_100*)syn, code); }
+    internal static void SYN_set_frequency_chb(MOL.SYN.SYN_CLR* syn, uint code) { Syn100SetClock((MOL.SYN.SYN_100*)((nint)syn + 16), code); }
+    internal static void SYN_set_phase_cha(MOL.SYN.SYN_CLR* syn, uint code) { Syn100SetPhase((MOL.SYN.SYN_100*)syn, code); }
+    internal static void SYN_set_phase_chb(MOL.SYN.SYN_CLR* syn, uint code) { Syn100SetPhase((MOL.SYN.SYN_100*)((nint)syn + 16), code); }
 
     // USB interface board
     internal static USB.PORT_IO* PortIoConstruct(USB.PORT_IO* port)
@@ -1365,6 +1689,13 @@ internal unsafe partial class Module1
     internal static uint PageManagerGetFillClock(MOL.uPage_Manager* manager) { return (uint)*(int*)((nint)manager + 13708); }
     internal static void PageManagerSetFillClock(MOL.uPage_Manager* manager, uint clock) { *(int*)((nint)manager + 13708) = (int)clock; }
 
+    internal static void PageManagerWrite(MOL.uPage_Manager* manager, uint first, uint count)
+    {
+        for (uint i = first; i < first + count; i++) {
+            UserPageFlush((MOL.User_Page*)((nint)manager + 12 + i * 724));
+        }
+    }
+
     // User page
     internal static void UserPageInit(MOL.User_Page* page)
     {
@@ -1435,6 +1766,17 @@ internal unsafe partial class Module1
         }
     }
 
+    internal static void UserPageAddData(MOL.User_Page* page, uint value, uint* address)
+    {
+        // The word goes straight to the device at the manager's running address, through the USBX
+        // of the page's SRAM port (offset 32), so a flush has nothing left to send.
+        UsbxWrite(*(USB.USBX**)((nint)page + 32), *address, value);
+        *address += 1u;
+        *(int*)((nint)page + 152) += 1;
+    }
+
+    internal static void UserPageFlush(MOL.User_Page* page) { }
+
     // Waveform style
     internal static MOL.WF_style* WfStyleConstruct(MOL.WF_style* style)
     {
@@ -1486,6 +1828,8 @@ internal unsafe partial class Module1
         DspFilterSetLength(filter, length);
         return filter;
     }
+
+    internal static void DspFilterSetLength(MOL.DSP_Filter* filter, int length) { *(int*)((nint)filter + 4) = length; }
 
     internal static void* JeffPnsDelete(JEFF_pns* pns, uint flags)
     {
@@ -1649,6 +1993,32 @@ internal unsafe partial class Module1
     internal static double WaveformWindowed(MOL.WAVEFORM* waveform, uint sample, uint type)
     {
         return WaveformWindow(waveform, sample) * WaveformSample(waveform, sample, type);
+    }
+
+    internal static double WaveformSample(MOL.WAVEFORM* waveform, uint sample, uint type)
+    {
+        // Codes without a generator here give 0.
+        switch ((MOL.AWG.WAVEFORM_CODE)type) {
+        case MOL.AWG.WAVEFORM_CODE.SINE:
+            return WaveformTone(waveform, sample);
+        case MOL.AWG.WAVEFORM_CODE.TWO_TONE:
+            return WaveformTwoTone(waveform, sample);
+        case MOL.AWG.WAVEFORM_CODE.SIN_AB:
+        case MOL.AWG.WAVEFORM_CODE.SIN_AB_PHASED:
+            return WaveformCarrier(waveform, sample);
+        case MOL.AWG.WAVEFORM_CODE.CHIRP_PCH:
+        case MOL.AWG.WAVEFORM_CODE.CHIRP_PCT:
+            return WaveformChirp(waveform, sample);
+        case MOL.AWG.WAVEFORM_CODE.PULSE:
+            return WaveformRaisedCosine(waveform, sample);
+        default:
+            return 0d;
+        }
+    }
+
+    internal static uint WaveformSampleRaw(MOL.WAVEFORM* waveform, uint sample, uint type)
+    {
+        return WaveformQuantize(waveform, WaveformWindowed(waveform, sample, type));
     }
 
     internal static uint WaveformSampleCode(MOL.WAVEFORM* waveform, uint sample, uint type)
@@ -1829,6 +2199,21 @@ internal unsafe partial class Module1
         strasgn((sbyte**)((nint)wfu + 8), name);
     }
 
+    internal static MOL.WF* WfConstruct(MOL.WF* waveform)
+    {
+        memset(waveform, 0, (uint)sizeof(MOL.WF));
+        return waveform;
+    }
+
+    internal static void WfCopy(MOL.WF* target, MOL.WF* source) { WfAssign(target, source); }
+    internal static void WfReset(MOL.WF* waveform) { WfRelease(waveform); }
+    internal static void WfuAssign(MOL.Waveform.WFU* target, MOL.Waveform.WFU* source) { *target = *source; }
+    /// <summary>
+    /// Only the file name is kept; the fields after the waveform part are not set yet, so there is
+    /// no old name to free.
+    /// </summary>
+    internal static void WfManagerLoad(MOL.WF_Manager* manager, sbyte* fileName) { strasgn((sbyte**)((nint)manager + 144), fileName); }
+
     // Waveform memory
     internal static void WmClrDestroy(MOL.WM.WM_CLR* clr) { }
     internal static void WmClrStart(MOL.WM.WM_CLR* clr, uint first, uint second) { }
@@ -1864,6 +2249,54 @@ internal unsafe partial class Module1
         WmClrStrobe(clr);
         WmClrSetLine(clr, 0, false);
         WmClrSetEnable(clr, false);
+    }
+
+    internal static void WmClrSetLine(MOL.WM.WM_CLR* clr, int line, [MarshalAs(UnmanagedType.U1)] bool on)
+    {
+        // The control word 0x10 is written from the shadow at offset 8, one bit per line.
+        set_bit((uint*)((nint)clr + 8), (uint)line, on ? 1u : 0u);
+        UsbxWrite(*(USB.USBX**)clr, 16u, *(uint*)((nint)clr + 8));
+    }
+
+    internal static void WmClrSetEnable(MOL.WM.WM_CLR* clr, [MarshalAs(UnmanagedType.U1)] bool on) { WmClrSetLine(clr, 7, on); }
+    internal static void WmClrStrobe(MOL.WM.WM_CLR* clr) { UsbxWrite(*(USB.USBX**)clr, 17u, 1u); }
+
+    internal static void WM_DAC_reset(MOL.WM.WM_CLR* wm, [MarshalAs(UnmanagedType.U1)] bool on) { WmClrSetLine(wm, 2, on); }
+    internal static void WM_Index_reset(MOL.WM.WM_CLR* wm, [MarshalAs(UnmanagedType.U1)] bool on) { WmClrSetLine(wm, 3, on); }
+    internal static void WM_RZ(MOL.WM.WM_CLR* wm, [MarshalAs(UnmanagedType.U1)] bool on) { WmClrSetLine(wm, 4, on); }
+    internal static void WM_SEL(MOL.WM.WM_CLR* wm, byte value) { UsbxWrite(*(USB.USBX**)wm, 18u, value); }
+    internal static void WM_TSEL0(MOL.WM.WM_CLR* wm, byte value) { UsbxWrite(*(USB.USBX**)wm, 19u, value); }
+    internal static void WM_TSEL1(MOL.WM.WM_CLR* wm, byte value) { UsbxWrite(*(USB.USBX**)wm, 20u, value); }
+    internal static void WM_TSEL2(MOL.WM.WM_CLR* wm, byte value) { UsbxWrite(*(USB.USBX**)wm, 21u, value); }
+    internal static void WM_TSEL3(MOL.WM.WM_CLR* wm, byte value) { UsbxWrite(*(USB.USBX**)wm, 22u, value); }
+
+    internal static void WM_DDRRST(MOL.WM.WM_CLR* wm)
+    {
+        WmClrSetLine(wm, 5, true);
+        WmClrSetLine(wm, 5, false);
+    }
+
+    internal static void WM_Reset_master(MOL.WM.WM_CLR* wm)
+    {
+        WmClrSetLine(wm, 6, true);
+        WmClrSetLine(wm, 6, false);
+    }
+
+    internal static void WM_TC(MOL.WM.WM_CLR* wm, byte pattern, [MarshalAs(UnmanagedType.U1)] bool load)
+    {
+        // The byte at offset 12 selects sine (0) or ramp; a load sends one packet of 4096 samples
+        // to words 0x1000 on, then triggers.
+        *(byte*)((nint)wm + 12) = pattern;
+        if (load) {
+            uint* packet = (uint*)@new(4097u * 4u);
+            packet[0] = 4096u;
+            for (uint i = 0u; i < 4096u; i++) {
+                packet[i + 1u] = WmClrGetSample((MOL.WM.WM_CLR*)((nint)wm + 15008), i);
+            }
+            UsbxWrite(*(USB.USBX**)wm, (byte*)packet, 4097 * 4);
+            delete(packet);
+            WmClrTrigger(wm);
+        }
     }
 
     internal static void my_delay(uint x) {

@@ -1,4 +1,5 @@
 using System;
+using static Module1;
 
 namespace MOL
 {
@@ -12,6 +13,14 @@ namespace MOL
         {
             unsafe
             public SYN_CLR* syn;
+
+            unsafe
+            public SYN(String ini_file) : base(ini_file, sizeof(SYN_CLR))
+            {
+                syn = (SYN_CLR*)module;
+                SynClrConstruct(syn);
+                ini_default_value();
+            }
 
             /// <summary>
             /// Only a disposing call frees the native ini_file_name buffer; a finalizer call goes

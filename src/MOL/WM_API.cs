@@ -1,4 +1,5 @@
 using System;
+using static Module1;
 
 namespace MOL
 {
@@ -12,6 +13,13 @@ namespace MOL
         {
             unsafe
             public WM_CLR* wm;
+
+            unsafe
+            public WM_API(String ini_file) : base(ini_file, sizeof(WM_CLR))
+            {
+                wm = (WM_CLR*)module;
+                ini_default_value();
+            }
 
             /// <summary>
             /// The native ini_file_name buffer is freed only on a disposing call; the base dispose

@@ -1,4 +1,5 @@
 using System;
+using static Module1;
 
 namespace MOL
 {
@@ -8,6 +9,13 @@ namespace MOL
         {
             unsafe
             USB.USB_Group* ug;
+
+            unsafe
+            public WM_Group_API()
+            {
+                ug = (USB.USB_Group*)@new((uint)sizeof(USB.USB_Group));
+                unsafe_call_open(ug);
+            }
 
             /// <summary>
             /// Both the disposing and finalizer paths close the group and then free it; they differ
@@ -84,6 +92,11 @@ namespace MOL
                 // Dispose already ran the cleanup, so the finalizer is suppressed to keep ug from
                 // being closed and freed a second time.
                 System.GC.SuppressFinalize(this);
+            }
+
+            ~WM_Group_API()
+            {
+                Dispose(false);
             }
             #endregion
         }
