@@ -561,16 +561,20 @@ internal unsafe partial class Module1
     internal static void UsbxWrite(USB.USBX* device, byte* data) { UsbxWrite(device, data, 1023); }
 
     /// <summary>
-    /// Writes a packet whose first word is the word address where the rest lands. A closed device
-    /// is skipped, here and in every read.
+    /// Every read and write goes through here, so a closed device is skipped in one place.
     /// </summary>
-    internal static void UsbxWrite(USB.USBX* device, byte* data, int length)
+    internal static void UsbxIoControl(USB.USBX* device, uint code, void* input, uint inputSize, void* output, uint outputSize)
     {
         if (UsbxIsOpen(device)) {
             uint returned;
-            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), IOCTL_USB_WRITE, data, (uint)length, null, 0u, &returned, null);
+            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), code, input, inputSize, output, outputSize, &returned, null);
         }
     }
+
+    /// <summary>
+    /// Writes a packet whose first word is the word address where the rest lands.
+    /// </summary>
+    internal static void UsbxWrite(USB.USBX* device, byte* data, int length) { UsbxIoControl(device, IOCTL_USB_WRITE, data, (uint)length, null, 0u); }
 
     internal static void UsbxWrite(USB.USBX* device, uint address, uint value)
     {
@@ -578,13 +582,7 @@ internal unsafe partial class Module1
         UsbxWrite(device, (byte*)packet, 8);
     }
 
-    internal static void UsbxRead(USB.USBX* device, uint address, uint* data, int count)
-    {
-        if (UsbxIsOpen(device)) {
-            uint returned;
-            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), IOCTL_USB_READ, &address, 4u, data, (uint)count * 4u, &returned, null);
-        }
-    }
+    internal static void UsbxRead(USB.USBX* device, uint address, uint* data, int count) { UsbxIoControl(device, IOCTL_USB_READ, &address, 4u, data, (uint)count * 4u); }
 
     /// <summary>
     /// The packet is the 1023-byte form that UsbxWrite sends: the word address it names in its
@@ -594,11 +592,8 @@ internal unsafe partial class Module1
 
     internal static void UsbIdcVendorRequest(USB.USB_IDC* device, byte request, uint value, uint index, uint* data)
     {
-        if (UsbxIsOpen((USB.USBX*)device)) {
-            uint* packet = stackalloc uint[] { request, value, index, *data };
-            uint returned;
-            DeviceIoControl(UsbDeviceGetHandle(*(CCyUSBDevice**)((nint)device + 8)), IOCTL_USB_CONTROL, packet, 16u, null, 0u, &returned, null);
-        }
+        uint* packet = stackalloc uint[] { request, value, index, *data };
+        UsbxIoControl((USB.USBX*)device, IOCTL_USB_CONTROL, packet, 16u, null, 0u);
     }
 
     internal static void UsbxOpen(USB.USBX* device, uint serial)
