@@ -42,9 +42,14 @@ namespace MOL
 
         protected virtual void Dispose(Boolean d)
         {
+            // A second Dispose finds module null and does nothing.
+            if (module == null) {
+                return;
+            }
             UsbxClose(*(USB.USBX**)module);
             delete(*(USB.USBX**)module);
             delete(module);
+            module = null;
         }
 
         public void Dispose()

@@ -33,6 +33,7 @@ namespace MOL
                     try
                     {
                         dll_delete((void*)ini_file_name);
+                        ini_file_name = null;
                     }
                     finally
                     {

@@ -43,9 +43,14 @@ namespace MOL
             void Dispose_Y()
             {
                 // Close comes before delete so the handle is released while the group object still
-                // exists.
+                // exists; a second Dispose finds ug null and does nothing.
+                if (ug == null)
+                {
+                    return;
+                }
                 unsafe_call_close(ug);
                 dll_delete(ug);
+                ug = null;
             }
 
             unsafe

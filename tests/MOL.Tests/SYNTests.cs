@@ -14,6 +14,7 @@ namespace MOL.Tests
                 Module1.UsbxWrite(Usbx(earlier), 0x10u, 1u);
                 Module1.UsbxWrite(Usbx(earlier), 0x22u, 1u);
                 Module1.UsbxWrite(Usbx(earlier), 0x2Au, 1u);
+                earlier.Dispose();
             }
             using MOL.SYN.SYN syn = new MOL.SYN.SYN(ini);
             Assert.Equal(0u, TestDevice.Word(Usbx(syn), 0x10));

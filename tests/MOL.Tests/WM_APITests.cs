@@ -15,6 +15,7 @@ namespace MOL.Tests
             string ini = TestDevice.Ini("SN=1001\n");
             using (WM_API earlier = new WM_API(ini)) {
                 earlier.dac_reset = true;
+                earlier.Dispose();
             }
             using WM_API wm = new WM_API(ini);
             Assert.Equal(0u, TestDevice.Word(Usbx(wm), 0x10) & 4u);
