@@ -1331,7 +1331,7 @@ internal unsafe partial class Module1
         *(bool*)(s + 4) = (options & 8) != 0;
         *(bool*)(s + 3) = (options & 16) != 0;
         s[20] = data[3];
-        options = data[3];
+        options = data[4];
         // Each bit of the source byte becomes one flag at bytes 5-12.
         for (int i = 0; i < 8; i++) {
             *(bool*)(s + 5 + i) = (options & 1 << i) != 0;
