@@ -323,7 +323,6 @@ internal unsafe partial class Module1
     internal static Common_ENV* CommonEnvConstruct(Common_ENV* env)
     {
         JsysConstruct((JSYS*)env);
-        JsysDestroy((JSYS*)env);
         *(int*)((nint)env + 76) = 0;
         strasgn((sbyte**)((nint)env + 76), *(sbyte**)((nint)env + 52));
         return env;
@@ -332,6 +331,7 @@ internal unsafe partial class Module1
     internal static void CommonEnvDestroy(Common_ENV* env)
     {
         string_delete((sbyte**)((nint)env + 76));
+        JsysDestroy((JSYS*)env);
     }
 
     internal static Clock_Module* ClockModuleConstruct(Clock_Module* clock)
@@ -1053,7 +1053,7 @@ internal unsafe partial class Module1
     {
         // Does nothing while muted or when the stack is empty.
         if ((*(int*)((nint)log + 12) & 1) == 0 && *(int*)((nint)log + 8) != 0) {
-            string_delete(*(sbyte***)((nint)log + 4) + *(int*)((nint)log + 8));
+            string_delete(*(sbyte***)((nint)log + 4) + *(int*)((nint)log + 8) - 1);
             *(int*)((nint)log + 8) -= 1;
         }
     }
@@ -1120,7 +1120,7 @@ internal unsafe partial class Module1
 
     internal static void LogDump(MY_LOG* log, sbyte* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), (byte*)data, length); }
     internal static void LogDump(MY_LOG* log, byte* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), data, length); }
-    internal static void LogDump(MY_LOG* log, _iobuf* stream, sbyte* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), (byte*)data, length); }
+    internal static void LogDump(MY_LOG* log, _iobuf* stream, sbyte* data, uint length) { LogDump(log, stream, (byte*)data, length); }
     internal static void LogDump(MY_LOG* log, uint* data, uint length) { LogDump(log, *(_iobuf**)((nint)log + 16), data, length); }
 
     internal static void LogDump(MY_LOG* log, _iobuf* stream, byte* data, uint length)
