@@ -7,12 +7,9 @@ namespace MOL.Tests
         [Fact]
         public void The_8_byte_form_round_trips_the_flags_at_bytes_5_to_12()
         {
-            MOL.SIGNATURE signature;
+            MOL.SIGNATURE signature = default;
             byte* s = (byte*)&signature;
             byte* data = stackalloc byte[8];
-            for (int i = 0; i < sizeof(MOL.SIGNATURE); i++) {
-                s[i] = 0;
-            }
             s[20] = 0x21;
             s[6] = 1;
             s[12] = 1;
