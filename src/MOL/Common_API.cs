@@ -12,7 +12,7 @@ namespace MOL
     public unsafe class Common_API : IDisposable
     {
         /// <summary>
-        /// Native copy of the ini path; the derived Dispose_Z frees it.
+        /// Native copy of the ini path; the derived DisposeModule frees it.
         /// </summary>
         protected sbyte* ini_file_name;
         internal void* module;
@@ -40,7 +40,7 @@ namespace MOL
             UsbxOpen(usbx, (uint)atoi(serial));
         }
 
-        protected virtual void Dispose(Boolean d)
+        protected virtual void Dispose(Boolean disposing)
         {
             // A second Dispose finds module null and does nothing.
             if (module == null) {

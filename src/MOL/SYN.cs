@@ -26,9 +26,9 @@ namespace MOL
             /// Only a disposing call frees the native ini_file_name buffer; a finalizer call goes
             /// straight to the base dispose.
             /// </summary>
-            unsafe void Dispose_Z(bool d)
+            unsafe void DisposeModule(bool disposing)
             {
-                if (d)
+                if (disposing)
                 {
                     try
                     {
@@ -39,7 +39,7 @@ namespace MOL
                     {
                         // In finally so the base dispose still runs if freeing the file name
                         // throws.
-                        base.Dispose(d);
+                        base.Dispose(disposing);
                     }
                 }
                 else
@@ -49,7 +49,7 @@ namespace MOL
                     }
                     finally
                     {
-                        base.Dispose(d);
+                        base.Dispose(disposing);
                     }
                 }
             }
@@ -109,9 +109,9 @@ namespace MOL
                 }
             }
 
-            override protected void Dispose(Boolean d)
+            override protected void Dispose(Boolean disposing)
             {
-                Dispose_Z(d);
+                DisposeModule(disposing);
             }
         }
     }

@@ -25,9 +25,9 @@ namespace MOL
             /// The native ini_file_name buffer is freed only on a disposing call; the base dispose
             /// always runs, even if that free throws.
             /// </summary>
-            unsafe void Dispose_Z(bool d)
+            unsafe void DisposeModule(bool disposing)
             {
-                if (d)
+                if (disposing)
                 {
                     try
                     {
@@ -36,7 +36,7 @@ namespace MOL
                     }
                     finally
                     {
-                        base.Dispose(d);
+                        base.Dispose(disposing);
                     }
                 }
                 else
@@ -46,7 +46,7 @@ namespace MOL
                     }
                     finally
                     {
-                        base.Dispose(d);
+                        base.Dispose(disposing);
                     }
                 }
             }
@@ -183,7 +183,7 @@ namespace MOL
 
             override protected void Dispose(bool disposing)
             {
-                Dispose_Z(disposing);
+                DisposeModule(disposing);
             }
 
             #endregion

@@ -21,11 +21,11 @@ namespace MOL
             /// Both the disposing and finalizer paths close the group and then free it; they differ
             /// only in the try/finally wrapper.
             /// </summary>
-            void Dispose_Z(Boolean d)
+            void DisposeGroup(Boolean disposing)
             {
-                if (d)
+                if (disposing)
                 {
-                    Dispose_Y();
+                    DestroyGroup();
                 }
                 else
                 {
@@ -34,13 +34,13 @@ namespace MOL
                     }
                     finally
                     {
-                        Dispose_X();
+                        FinalizeGroup();
                     }
                 }
             }
 
             unsafe
-            void Dispose_Y()
+            void DestroyGroup()
             {
                 // Close comes before delete so the handle is released while the group object still
                 // exists; a second Dispose finds ug null and does nothing.
@@ -54,7 +54,7 @@ namespace MOL
             }
 
             unsafe
-            void Dispose_X()
+            void FinalizeGroup()
             {
                 unsafe_call_close(ug);
                 dll_delete(ug);
@@ -88,7 +88,7 @@ namespace MOL
 
             virtual protected void Dispose(bool disposing)
             {
-                Dispose_Z(disposing);
+                DisposeGroup(disposing);
             }
 
             public void Dispose()
