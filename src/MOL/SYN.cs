@@ -44,13 +44,7 @@ namespace MOL
                 }
                 else
                 {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        base.Dispose(disposing);
-                    }
+                    base.Dispose(disposing);
                 }
             }
             /// <summary>

@@ -41,13 +41,7 @@ namespace MOL
                 }
                 else
                 {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        base.Dispose(disposing);
-                    }
+                    base.Dispose(disposing);
                 }
             }
 

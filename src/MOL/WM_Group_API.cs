@@ -18,8 +18,8 @@ namespace MOL
             }
 
             /// <summary>
-            /// Both the disposing and finalizer paths close the group and then free it; they differ
-            /// only in the try/finally wrapper.
+            /// Both the disposing and finalizer paths close the group and then free it; a second
+            /// disposing call does nothing.
             /// </summary>
             void DisposeGroup(Boolean disposing)
             {
@@ -29,13 +29,7 @@ namespace MOL
                 }
                 else
                 {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        FinalizeGroup();
-                    }
+                    FinalizeGroup();
                 }
             }
 
