@@ -1388,7 +1388,7 @@ internal unsafe partial class Module1
         return signature;
     }
 
-    internal static void _dll_delete_z2(MOL.SIGNATURE* v) { SignatureDelete(v, 1u); }
+    internal static void dll_delete(MOL.SIGNATURE* signature) { SignatureDelete(signature, 1u); }
     internal static void SignatureManagerDestroy(MOL.SIGNATURE_MANAGER* manager) { SignatureManagerReset(manager); }
 
     internal static void SignatureManagerSetEndFlag(MOL.SIGNATURE_MANAGER* manager, [MarshalAs(UnmanagedType.U1)] bool end)

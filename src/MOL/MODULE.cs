@@ -11,9 +11,9 @@ namespace MOL
         /// matches the native layout.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        public static unsafe void Delete(SIGNATURE* v)
+        public static unsafe void Delete(SIGNATURE* signature)
         {
-            _dll_delete_z2(v);
+            dll_delete(signature);
         }
     }
 
