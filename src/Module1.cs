@@ -513,7 +513,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The vendor request code is fixed at 0xA0.
     /// </summary>
-    internal static void UsbIdcVendorRequest(USB.USB_IDC* device, uint value, uint index, uint* data) { UsbIdcVendorRequest(device, (byte)160, value, index, data); }
+    internal static void UsbIdcVendorRequest(USB.USB_IDC* device, uint value, uint index, uint* data) { UsbIdcVendorRequest(device, 0xA0, value, index, data); }
 
     internal static void UsbGroupAppendComment(USB.USB_Group* group, sbyte* text)
     {
@@ -1880,7 +1880,7 @@ internal unsafe partial class Module1
     {
         // The position in cycles is sample/length * cycles plus the phase in degrees / 360. For
         // example sample 25, length 100, 4 cycles and 90 degrees gives 1.25.
-        double position = (double)sample / (double)length * cycles + ini_phase / 360d;
+        double position = (double)sample / length * cycles + ini_phase / 360d;
         return WaveformSine(waveform, position);
     }
 
@@ -1900,7 +1900,7 @@ internal unsafe partial class Module1
     {
         // One carrier period spans the number of samples at offset 680; the phase at 704 is in
         // degrees.
-        double position = (double)sample / (double)(uint)*(int*)((nint)waveform + 680);
+        double position = (double)sample / (uint)*(int*)((nint)waveform + 680);
         position += *(double*)((nint)waveform + 704) / 360d;
         return WaveformSine(waveform, position);
     }

@@ -32,7 +32,7 @@ namespace MOL
                 {
                     try
                     {
-                        dll_delete((void*)ini_file_name);
+                        dll_delete(ini_file_name);
                         ini_file_name = null;
                     }
                     finally

@@ -62,9 +62,7 @@ namespace MOL
             {
                 get
                 {
-                    UInt16 r;
-                    r = (UInt16)ug->module_count;
-                    return r;
+                    return (UInt16)ug->module_count;
                 }
             }
 
@@ -74,9 +72,7 @@ namespace MOL
             unsafe
             public UInt16 get_sn(UInt16 i)
             {
-                UInt16 r;
-                r = (UInt16)ug->module_sn[i];
-                return r;
+                return (UInt16)ug->module_sn[i];
             }
             #region CLR
 
