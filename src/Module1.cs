@@ -2294,12 +2294,12 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void my_delay(uint x) {
+    internal static void my_delay(uint milliseconds) {
         uint start = (uint)System.Environment.TickCount;
-        if (x > 0) {
+        if (milliseconds > 0) {
             // The unsigned difference stays correct when TickCount wraps. This is a busy wait that
             // holds the thread for the whole delay.
-            while ((uint)(System.Environment.TickCount - (int)start) < x) { }
+            while ((uint)(System.Environment.TickCount - (int)start) < milliseconds) { }
         }
     }
 }
